@@ -166,4 +166,10 @@ public class JobTests
             Assert.InRange(Math.Sqrt(force.Sum(value => value * value)), 4.95, 5.05);
         });
     }
+
+    [Fact]
+    public void RuleTile_neighbour_type_is_its_type_argument()
+    {
+        Assert.Equal(typeof(Enemy), new RuleTile<Enemy>().m_NeighborType);
+    }
 }
