@@ -97,8 +97,8 @@ namespace MagicOnion.Client
     public static class StreamingHubClient
     {
         /// <summary>
-        /// Opens the hub's duplex call and waits for the server's headers (the hub stand-in sends
-        /// one entry), so it fails when no server answers. Receiver calls run through the SynchronizationContext of the caller.
+        /// Waits for the server's headers, so it fails when no server answers; receiver calls run
+        /// through the caller's SynchronizationContext.
         /// </summary>
         public static async Task<THub> ConnectAsync<THub, TReceiver>(Channel channel, TReceiver receiver)
         {

@@ -28,10 +28,9 @@ namespace UnityEngine
         /// <summary>Game time in seconds, advanced by each Step.</summary>
         public static float Time { get; private set; }
 
-        /// <summary>Set by Application.Quit.</summary>
         public static bool HasQuit { get; internal set; }
 
-        /// <summary>Whether a Task that a message of the scene returned (OnDestroy, an async Update) still runs.</summary>
+        /// <summary>Whether a Task that a message returned still runs.</summary>
         public static bool Busy => ourPending.Any(task => !task.IsCompleted);
 
         /// <summary>Every line printed since the last Reset.</summary>

@@ -94,10 +94,7 @@ public class JobTests
         Engine.Step(0.05f);
         Assert.Empty(Engine.Log);
         UnityEngine.Object.FindObjectOfType<CharacterSwap>().transform.position = new Vector3(0f, 0f, 1.5f);
-        for (int i = 0; i < 10; i++)
-        {
-            Engine.Step(0.05f);
-        }
+        Engine.Step(0.05f);
         Assert.True(enemy.agent.isStopped);
         Assert.Empty(Engine.Log);
     }

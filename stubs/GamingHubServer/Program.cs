@@ -63,7 +63,6 @@ namespace GamingHubServer
             finally
             {
                 await hub.LeaveAsync();
-                Console.WriteLine($"Connection from {context.Peer} closed");
             }
         }
     }

@@ -265,7 +265,14 @@ namespace Assets.Script
                 if (!myIsReporting && ((System.DateTime.Now - myLastReport) > ourReportInterval))
                 {
                     myIsReporting = true;
-                    await MoveAsync(myLocalPlayer.transform.position, myLocalPose.transform.rotation);
+                    try
+                    {
+                        await MoveAsync(myLocalPlayer.transform.position, myLocalPose.transform.rotation);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        Debug.LogException(ex);
+                    }
                     myLastReport = System.DateTime.Now;
                     myIsReporting = false;
                 }
