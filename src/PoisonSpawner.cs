@@ -24,7 +24,7 @@ public class PoisonSpawner : MonoBehaviour
         for (int i = 0; i < poisonCount; i++)
         {
             var poison = GameObject.Instantiate(poisonPrefab); //hier wird das GameObject instanziiert
-            poison.transform.position = new Vector3(transform.position.x, transform.position.y, transform.position.z); // gibt neue instanz das jetzige Kiste einspawned
+            poison.transform.position = transform.position; // gibt neue instanz das jetzige Kiste einspawned
             var rb = poison.GetComponent<Rigidbody>();
 
             Vector3 vec = Random.insideUnitSphere;

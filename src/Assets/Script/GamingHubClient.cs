@@ -161,7 +161,7 @@ namespace Assets.Script
             // The server may echo our own join; we never draw a shape for ourselves.
             if (player.Name != ourPlayerName)
             {
-                Debug.Log($"Player [" + player.Name + "] is joining");
+                Debug.Log("Player [" + player.Name + "] is joining");
                 var gameObject = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 gameObject.name = player.Name;
                 var position = new Vector3(player.PositionX, player.PositionY, player.PositionZ);
@@ -173,7 +173,7 @@ namespace Assets.Script
 
         void IGamingHubReceiver.OnLeave(Player player)
         {
-            Debug.Log($"Player [" + player.Name + "] is leaving");
+            Debug.Log("Player [" + player.Name + "] is leaving");
             // Unknown names are ignored, which also covers our own leave and players removed by
             // Leave.
             if (myRemotePlayers.TryGetValue(player.Name, out GameObject gameObject))
@@ -187,7 +187,7 @@ namespace Assets.Script
         {
             if (player.Name != ourPlayerName)
             {
-                Debug.Log($"Player [" + player.Name + "] is moving");
+                Debug.Log("Player [" + player.Name + "] is moving");
                 // Moves for players never joined are dropped rather than creating a shape.
                 if (myRemotePlayers.TryGetValue(player.Name, out GameObject gameObject))
                 {
