@@ -31,19 +31,19 @@ public class Enemy : MonoBehaviour
 
     private GameObject player; //ist GameObject, um z.B. zusätzliche Komponenten auszulesen. Wenn man z.B. 'Transform' als Typ auswählt, erlaubt das nur Zugriff = > transform.position
 
-    private CharacterSwapManager lvlMgr; // Referenz auf den CharacterSwapManager
+    private CharacterSwapManager charSwapManager; // Referenz auf den CharacterSwapManager
 
     // Start is called before the first frame update
     void Start()
     {
-        lvlMgr = FindObjectOfType<CharacterSwapManager>(); // holt sich die Instanz des CharacterSwapManager in der Szene
+        charSwapManager = FindObjectOfType<CharacterSwapManager>(); // holt sich die Instanz des CharacterSwapManager in der Szene
     }
     protected void FindClosestPlayer()
     {
         // Characters farther than this are never chosen, and the previous target stays set.
         float minDist = 1000000f;
 
-        foreach (var player in lvlMgr._characterSwapList) // nimmt Position aller Spieler, die sich im charSwapManager befinden
+        foreach (var player in charSwapManager._characterSwapList) // nimmt Position aller Spieler, die sich im charSwapManager befinden
         {
             var distVec = transform.position - player.transform.position;
             float distToPlayer = distVec.magnitude; // berechnet wie weit Spieler vom Gegner entfernt ist
