@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>J1–J8 in scenes wired as the Inspector would, on the stand-in's frame loop.</summary>
+/// <summary>The scripts in scenes wired as the Inspector would, on the stand-in's frame loop.</summary>
 public class JobTests
 {
     public JobTests()

@@ -10,7 +10,7 @@ using MoreMountains.TopDownEngine;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J9 on loopback, with the game server stand-in and with no hub.</summary>
+/// <summary>The multiplayer client on loopback, with the game server stand-in and with no hub.</summary>
 public class MultiplayerTests
 {
     public MultiplayerTests()
